@@ -144,14 +144,14 @@ namespace Devices
             // keys in cPropertyKeyCount. BUFFER_SMALL is the normal answer when keys exist;
             // SUCCESS with zero keys leads to an empty array.
             var result = NativeMethods.CM_Get_Class_Property_Keys_Ex(ref classGuid, null, ref cPropertyKeyCount, CM_CLASS_PROPERTY.INSTALLER, IntPtr.Zero);
-            if ((result == CR.SUCCESS ||  result == CR.BUFFER_SMALL))
+            if (result == CR.SUCCESS || result == CR.BUFFER_SMALL)
             {
                 // Sized from the first call. If keys appear before the second call, it returns
                 // BUFFER_SMALL, which is thrown below rather than retried.
-                var PropertyKeyArray = new PropertyKey[cPropertyKeyCount];
+                var propertyKeyArray = new PropertyKey[cPropertyKeyCount];
                 result = NativeMethods.CM_Get_Class_Property_Keys_Ex(
                     ref classGuid,
-                    PropertyKeyArray,
+                    propertyKeyArray,
                     ref cPropertyKeyCount,
                     CM_CLASS_PROPERTY.INSTALLER,
                     IntPtr.Zero);
@@ -161,7 +161,7 @@ namespace Devices
                     Trace.TraceError("GetPropertyKeys() error: {0}.", result);
                     throw new DeviceException(result);
                 }
-                return PropertyKeyArray;
+                return propertyKeyArray;
             }
             Trace.TraceError("GetPropertyKeys() error: {0}.", result);
             throw new DeviceException(result);
